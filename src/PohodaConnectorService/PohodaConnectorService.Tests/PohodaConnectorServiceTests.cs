@@ -55,8 +55,14 @@ namespace PohodaConnectorService
             typeof(PohodaConnectorService).GetField("filename", flags).SetValue(service, "missing-connector");
             typeof(PohodaConnectorService).GetField("from_hour", flags).SetValue(service, fromHour);
             typeof(PohodaConnectorService).GetField("to_hour", flags).SetValue(service, toHour);
+            var timer = (System.Timers.Timer)typeof(PohodaConnectorService).GetField("timer1", flags).GetValue(service);
+            timer.Interval = 3600000;
+            timer.Start();
             MethodInfo onTimedEvent = typeof(PohodaConnectorService).GetMethod("OnTimedEvent", flags);
-            return Record.Exception(() => onTimedEvent.Invoke(service, new object[] { null, null }))?.InnerException;
+            Exception error = Record.Exception(() => onTimedEvent.Invoke(service, new object[] { null, null }))?.InnerException;
+            Assert.True(timer.Enabled);
+            timer.Dispose();
+            return error;
         }
 
         [Fact]

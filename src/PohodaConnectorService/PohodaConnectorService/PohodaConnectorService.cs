@@ -76,11 +76,17 @@ namespace PohodaConnectorService
             timer1.Stop();
             p.StartInfo.Arguments = "/auto";
 
-            p.Start();
-            processId = p.Id;
-            p.WaitForExit();
-            p.Dispose();
-            timer1.Start();
+            try
+            {
+                p.Start();
+                processId = p.Id;
+                p.WaitForExit();
+                p.Dispose();
+            }
+            finally
+            {
+                timer1.Start();
+            }
         }
 
         public void WriteLog(string message)
