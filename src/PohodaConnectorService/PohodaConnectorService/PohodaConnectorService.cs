@@ -32,8 +32,7 @@ namespace PohodaConnectorService
         protected override void OnStart(string[] args)
         {
             WriteLog("Spúšťam sa");
-            string exeName = AppDomain.CurrentDomain.FriendlyName;
-                
+
             interval = Convert.ToInt32(ConfigurationManager.AppSettings["Interval"]);
             filename = ConfigurationManager.AppSettings["Filename"];
             from_hour = Convert.ToInt32(ConfigurationManager.AppSettings["FromHour"]);
