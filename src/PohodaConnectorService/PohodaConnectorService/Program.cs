@@ -6,7 +6,7 @@ namespace PohodaConnectorService
     {
         static void Main()
         {
-            System.ServiceProcess.ServiceBase.Run(new PohodaConnectorService());
+            ServiceBase.Run(new PohodaConnectorService());
         }
     }
 }
