@@ -90,7 +90,7 @@ namespace PohodaConnectorService
 
         public void WriteLog(string message)
         {
-            DateTime time = System.DateTime.Now;
+            DateTime time = DateTime.Now;
 
             try
             {
