@@ -17,15 +17,15 @@ namespace PohodaConnectorService
         int from_hour;
         int to_hour;
 
-        private System.Timers.Timer timer1;
+        private Timer timer1;
 
-        private System.ComponentModel.IContainer components = null;
+        private IContainer components = null;
 
         public PohodaConnectorService()
         {
             InitializeComponent();
 
-            timer1 = new System.Timers.Timer();
+            timer1 = new Timer();
             this.timer1.Elapsed += new ElapsedEventHandler(this.OnTimedEvent);
         }
 
